@@ -899,7 +899,8 @@ public static class VoicePlayer
             foreach (string cat in new[] { "char_select", "combat_start", "boss_start", "elite_start",
                  "victory", "boss_victory", "elite_victory", "defeat", "card", "damage", "damage_partial",
                  "block", "buff", "debuff", "debuff_apply", "star_gain", "kill",
-                 "low_hp", "idle", "potion_use", "card_upgrade", "shop_buy", "rest_site", "shop", "treasure", "event" })
+                 "low_hp", "idle", "potion_use", "card_upgrade", "shop_buy", "rest_site", "shop", "treasure", "event",
+                 "normal_start", "normal_victory", "card_star", "orb_channel", "orb_evoke", "summon", "card_reward", "relic_get", "room_enter" })
                 Directory.CreateDirectory(Path.Combine(voicesDir, cat));
 
             // voicepack.json ひな型を書き出す
