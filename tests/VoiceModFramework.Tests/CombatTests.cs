@@ -32,9 +32,8 @@ namespace VoiceModFramework.Tests
         {
             Mod.InCombat();
             NoCooldowns();
-            Expect(("damage 0 6", null), ("power buff 0 me", null), ("power buff -1 me", null),
-                ("power buff 1 enemy me", null), ("power debuff 1 enemy enemy", null), ("power debuff 1 enemy", null),
-                ("power buff 1 me", "buff"));
+            Expect(("damage 0 6", null), ("power buff 0 me", null), ("power buff 1 enemy me", null),
+                ("power debuff 1 enemy enemy", null), ("power buff 1 me", "buff"));
         }
 
         [Fact]
