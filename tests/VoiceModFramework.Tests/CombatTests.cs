@@ -90,7 +90,9 @@ namespace VoiceModFramework.Tests
         public void Low_hp_speaks_once_a_combat_at_or_below_the_threshold()
         {
             Mod.InCombat();
-            Expect(("turn 25", null), ("turn 24", "low_hp"), ("turn 10", null));
+            Expect(("turn 25", null), ("turn 24", "low_hp"));
+            Mod.Run("wait 2.1");
+            Expect(("turn 10", null));
             Mod.Run("endturn", "victory", "wait 2.1");
             Mod.InCombat();
             Expect(("turn 10", "low_hp"));

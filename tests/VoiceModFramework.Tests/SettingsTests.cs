@@ -16,8 +16,9 @@ namespace VoiceModFramework.Tests
         public void Settings_are_registered_read_back_at_start_and_each_change_applies_at_once()
         {
             Assert.Contains("[ModConfig] VoiceModFramework: 52 entries registered.", Mod.LoadLog);
-            Assert.Contains("Lang=EN", Mod.LoadLog);
             Mod.InCombat();
+            // The stored corner, bottom right, was read back at start.
+            Assert.Equal(new Vector2(1555, 1020), ((Control)Mod.Subtitle.GetParent()!.GetParent()!).Position);
             Assert.Contains("at (1655, 180)", Mod.Run("set subtitle_position 右上"));
             Mod.Set("subtitle_scale", "2", "1");
             Mod.Set("volume_db", "-3", "6");
