@@ -238,7 +238,8 @@ namespace GameHost
             }
         }
 
-        private static IEnumerable<Node> Descendants(Node node)
+        /// <summary>Every node below the given one, depth first.</summary>
+        public static IEnumerable<Node> Descendants(Node node)
         {
             for (int i = 0; i < node.GetChildCount(); i++)
             {

@@ -124,10 +124,10 @@ namespace VoiceModFramework.Tests
 
         public static SceneTree Tree => (SceneTree)Engine.GetMainLoop();
         public AudioStreamPlayer Player => Nodes<AudioStreamPlayer>().Single();
-        public RichTextLabel Subtitle => Nodes<CanvasLayer>().SelectMany(Descendants).OfType<RichTextLabel>().Single();
-        public TextureRect? Icon => Nodes<CanvasLayer>().SelectMany(Descendants).OfType<TextureRect>().SingleOrDefault();
+        public RichTextLabel Subtitle => Nodes<CanvasLayer>().SelectMany(Game.Descendants).OfType<RichTextLabel>().Single();
+        public TextureRect? Icon => Nodes<CanvasLayer>().SelectMany(Game.Descendants).OfType<TextureRect>().SingleOrDefault();
 
-        public IEnumerable<T> Nodes<T>() => Descendants(Tree.Root).OfType<T>().Where(n => GodotObject.IsInstanceValid(n as GodotObject));
+        public IEnumerable<T> Nodes<T>() => Game.Descendants(Tree.Root).OfType<T>().Where(n => GodotObject.IsInstanceValid(n as GodotObject));
 
         /// <summary>Plays the events and returns what the example printed and the mod logged meanwhile.</summary>
         public string Run(params string[] lines)
@@ -196,15 +196,6 @@ namespace VoiceModFramework.Tests
             string text = _out.ToString();
             _out.GetStringBuilder().Clear();
             return text;
-        }
-
-        private static IEnumerable<Node> Descendants(Node node)
-        {
-            for (int i = 0; i < node.GetChildCount(); i++)
-            {
-                yield return node.GetChild(i);
-                foreach (var deeper in Descendants(node.GetChild(i))) yield return deeper;
-            }
         }
 
         private static void CopyDir(string from, string to)
