@@ -151,8 +151,7 @@ namespace VoiceModFramework
                     else Log.Warn($"[VoiceModFramework] bubble_shadow_texture 無効: {resolved}");
                 }
 
-                // display_name is parsed from the file but not passed on, so DisplayName will
-                // equal CharacterId for packs found on disk.
+                // A missing display_name leaves DisplayName falling back to CharacterId.
                 VoiceModApi.Register(new VoicePackConfig
                 {
                     CharacterId            = meta.CharacterId,
@@ -165,7 +164,7 @@ namespace VoiceModFramework
                     BubbleShadowTexturePath = bubbleShadowTexturePath,
                     SubtitleColor          = string.IsNullOrWhiteSpace(meta.SubtitleColor) ? null : meta.SubtitleColor,
                     BubbleColor            = string.IsNullOrWhiteSpace(meta.BubbleColor) ? null : meta.BubbleColor,
-                });
+                }.WithDisplayName(meta.DisplayName ?? ""));
 
                 Log.Warn($"[VoiceModFramework] Pack: {meta.CharacterId} | voices={voicesDir}");
                 return true;

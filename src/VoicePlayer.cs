@@ -987,7 +987,12 @@ public static class VoicePlayer
                     // The existing file is read only for its values.
                     if (loaded != null) foreach (var kvp in loaded) existing[kvp.Key] = kvp.Value;
                 }
-                catch { }
+                catch (Exception ex)
+                {
+                    // A file that does not parse is left as it is, so its translations are not lost.
+                    MegaCrit.Sts2.Core.Logging.Log.Warn($"[VoiceModFramework] ExportLanguageFile {lang} ({pack.CharacterId}): kept {outPath}: {ex.Message}");
+                    return;
+                }
             }
 
             // Only keys that still have audio are kept. Entries whose files were removed are left

@@ -47,6 +47,7 @@ namespace VoiceModFramework.Tests
         public void Rooted_and_relative_paths_fonts_and_colours_of_a_pack_apply()
         {
             Assert.Equal("combat_start/hello.ogg", Mod.InCombat("DEFECT"));
+            Assert.Equal("Defect Unit", VoicePlayer.ActivePack!.DisplayName);
             Assert.Equal("Beep.", Mod.Subtitle.Text);
             Assert.Equal(new Color(1, 0, 0), Mod.Subtitle.GetThemeColor("default_color"));
             var panel = Mod.Nodes<Panel>().Single();

@@ -54,6 +54,8 @@ namespace VoiceModFramework.Tests
              "orb_channel orb_evoke summon low_hp idle combat_start elite_start boss_start boss_victory victory defeat " +
              "rest_site event shop card_reward relic_get potion_use card_upgrade shop_buy char_select").Split(' ');
 
+        public const string BrokenSubtitles = """{ "specific": "Mine!", }""";
+
         private readonly StringWriter _out = new();
         private readonly Dictionary<string, string> _restore = new();
 
@@ -84,12 +86,13 @@ namespace VoiceModFramework.Tests
             Voice("REGENT_voicepack/voices/combat_start/generic.ogg");
             Png("REGENT_voicepack/icon_regent.png", "regent icon");
             Png("REGENT_voicepack/icon.png", "generic icon");
+            Write("REGENT_voicepack/voices_regent/subtitles_en.json", BrokenSubtitles);
 
             // Rooted and relative paths, fonts, bubble textures and colours.
             string rooted = Path.Combine(ModsDir, "elsewhere", "defect_voices");
             Voice("elsewhere/defect_voices/combat_start/hello.ogg");
             Write("defect/voicepack.json", $$"""
-                { "character_id": "DEFECT", "voices_dir": {{System.Text.Json.JsonSerializer.Serialize(rooted)}}, "subtitle_dir": "../defect/subs",
+                { "character_id": "DEFECT", "display_name": "Defect Unit", "voices_dir": {{System.Text.Json.JsonSerializer.Serialize(rooted)}}, "subtitle_dir": "../defect/subs",
                   "font_path": "fonts/main.ttf", "font_paths": { "JA": "fonts/ja.otf", "en": "fonts/missing.ttf" },
                   "bubble_texture": "bubble.png", "bubble_shadow_texture": "no_shadow.png",
                   "subtitle_color": "#FF0000", "bubble_color": "#00FF00" }

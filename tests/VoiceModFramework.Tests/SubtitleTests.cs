@@ -97,6 +97,8 @@ namespace VoiceModFramework.Tests
                 Assert.Equal(en.Keys.OrderBy(k => k), Keys($"IRONCLAD_voicepack/voices/subtitles_{lang}.json").Keys.OrderBy(k => k));
             Assert.Equal("Beep.", Keys("defect/subs/subtitles_en.json")["hello"]);
             Assert.False(File.Exists(Mod.InMods("necro/voices/subtitles_ja.json")));
+            // A file that does not parse keeps its translations.
+            Assert.Equal(ModFixture.BrokenSubtitles, File.ReadAllText(Mod.InMods("REGENT_voicepack/voices_regent/subtitles_en.json")));
         }
 
         private Dictionary<string, string> Keys(string file)
