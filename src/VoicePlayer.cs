@@ -577,9 +577,9 @@ public static class VoicePlayer
     {
         if (Engine.GetMainLoop() is not SceneTree tree) return;
         // Polls once per second, so an idle line can fire up to about one second after
-        // IdleTriggerSec has passed. SceneTreeTimer is used here, so the timer follows the tree's
-        // own pause handling.
-        SceneTreeTimer timer = tree.CreateTimer(1.0);
+        // IdleTriggerSec has passed. The timer does not process while the tree is paused, so it
+        // follows the tree's own pause handling.
+        SceneTreeTimer timer = tree.CreateTimer(1.0, processAlways: false);
         timer.Timeout += delegate
         {
             // This check has to come before the reschedule below. Without it, a stale chain would
@@ -1443,9 +1443,13 @@ public static class VoicePlayer
         {
             byte[] bytes = File.ReadAllBytes(path);
             var img = new Image();
-            // Only PNG is decoded here. The other extensions offered by UpdateActiveIcon would
-            // fail in this decoder and be logged.
-            Godot.Error err = img.LoadPngFromBuffer(bytes);
+            // The decoder is chosen by extension, so each icon file UpdateActiveIcon offers loads.
+            Godot.Error err = Path.GetExtension(path).ToLowerInvariant() switch
+            {
+                ".jpg" or ".jpeg" => img.LoadJpgFromBuffer(bytes),
+                ".webp" => img.LoadWebpFromBuffer(bytes),
+                _ => img.LoadPngFromBuffer(bytes),
+            };
             if (err == Godot.Error.Ok)
             {
                 _iconRect.Texture = ImageTexture.CreateFromImage(img);

@@ -40,9 +40,9 @@ namespace Godot
         public bool Paused { get; set; }
         public event Action? ProcessFrame;
 
-        public SceneTreeTimer CreateTimer(double timeSec)
+        public SceneTreeTimer CreateTimer(double timeSec, bool processAlways = true)
         {
-            var timer = new SceneTreeTimer { TimeLeft = timeSec };
+            var timer = new SceneTreeTimer { TimeLeft = timeSec, ProcessAlways = processAlways };
             _timers.Add(timer);
             return timer;
         }
@@ -61,8 +61,9 @@ namespace Godot
 
         /// <summary>
         /// Runs one frame of the given length: engine time moves on, ProcessFrame is raised, the
-        /// nodes that may process (paused or not) advance, due timers fire, tweens step while the
-        /// tree is not paused, and the nodes queued for deletion are freed.
+        /// nodes that may process (paused or not) advance, the timers that may process count down
+        /// and fire when due, tweens step while the tree is not paused, and the nodes queued for
+        /// deletion are freed.
         /// </summary>
         public bool _Process(double delta)
         {
@@ -73,6 +74,7 @@ namespace Godot
                     node.Tick(delta);
             foreach (var timer in _timers.ToList())
             {
+                if (Paused && !timer.ProcessAlways) continue;
                 timer.TimeLeft -= delta;
                 if (timer.TimeLeft > 0) continue;
                 _timers.Remove(timer);
@@ -91,6 +93,7 @@ namespace Godot
     public class SceneTreeTimer : GodotObject
     {
         public double TimeLeft { get; set; }
+        internal bool ProcessAlways;
         public event Action? Timeout;
 
         internal void Fire() => Timeout?.Invoke();
