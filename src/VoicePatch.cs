@@ -117,7 +117,7 @@ namespace VoiceModFramework
                 "Hook.AfterRewardTaken",
                 isPrefix: true);
 
-            // 药水语音修复：药水使用时抑制玩家受击/护盾/buff/debuff语音
+            // 药水语音：药水使用时抑制玩家受击/护盾/buff/debuff语音
             PatchMethod(harmony,
                 typeof(Hook), nameof(Hook.BeforePotionUsed),
                 BindingFlags.Public | BindingFlags.Static,
@@ -542,7 +542,7 @@ namespace VoiceModFramework
         }
 
         // ═══════════════════════════════════════════════
-        // 药水语音修复：BeforePotionUsed
+        // 药水语音：BeforePotionUsed
         // 药水使用流程：
         //   1. BeforePotionUsed → 开始抑制玩家受击/护盾/buff/debuff语音
         //   2. 药水效果触发 NBlockSparkVfx.Create 等事件

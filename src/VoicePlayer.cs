@@ -30,7 +30,7 @@ public static class VoicePlayer
     private static ulong _lastAnyMs;
     private static ulong _lastCardMs;
     private static ulong _lastDamageMs;
-    private static ulong _lastDamagePartialMs;  // 発展3: partial攻撃用クールダウン
+    private static ulong _lastDamagePartialMs;  // partial攻撃用クールダウン
     private static ulong _lastBlockMs;
     private static ulong _lastDebuffMs;
     private static ulong _lastDebuffApplyMs;
@@ -39,9 +39,9 @@ public static class VoicePlayer
     private static ulong _lastVictoryMs;
     private static ulong _lastDefeatMs;
     private static ulong _lastStarGainMs;           // スター獲得専用クールダウン
-    private static ulong _lastKillMs;               // 発展5: キル専用クールダウン
-    private static ulong _lastLowHpMs;              // 発展1: 低HPクールダウン
-    private static bool _lowHpTriggered;                   // 発展1: 低HP帯に入ったら true
+    private static ulong _lastKillMs;               // キル専用クールダウン
+    private static ulong _lastLowHpMs;              // 低HPクールダウン
+    private static bool _lowHpTriggered;                   // 低HP帯に入ったら true
 
     // ── クールダウン (非戦闘) ────────────────────────────────────────────
     private static ulong _lastPotionMs;             // ポーション使用
@@ -86,7 +86,7 @@ public static class VoicePlayer
     public static bool EnableBuffVoice { get; set; } = true;    // バフを得た
     public static bool EnableDebuffVoice { get; set; } = true;  // 状態異常を受けた
     public static bool EnableStarGainVoice { get; set; } = true;  // スターを得た
-    public static bool EnableLowHpVoice { get; set; } = true;    // 発展1: 低HP
+    public static bool EnableLowHpVoice { get; set; } = true;    // 低HP
     public static float LowHpThreshold { get; set; } = 30f;
     public static bool EnableOrbChannelVoice { get; set; } = true;  // オーブ生成
     public static bool EnableOrbEvokeVoice { get; set; } = true;  // オーブ発動
@@ -105,8 +105,8 @@ public static class VoicePlayer
     public static float BubbleOpacity { get; set; } = 0.82f;
     public static bool DebugLogging { get; set; } = false;  // デバッグログ
     // idleボイスの有効化
-    public static bool EnableIdleVoice { get; set; } = true;  // 発展2: idleボイス有効
-    public static float IdleTriggerSec { get; set; } = 30f; // 発展2: idle判定秒数
+    public static bool EnableIdleVoice { get; set; } = true;  // idleボイス有効
+    public static float IdleTriggerSec { get; set; } = 30f; // idle判定秒数
     private static bool IsSubtitleUIValid()
     {
         return _canvas != null && GodotObject.IsInstanceValid(_canvas)
@@ -268,7 +268,7 @@ public static class VoicePlayer
     }
 
     /// <summary>
-    /// 守りを残した被弾ボイス (発展3)。
+    /// 守りを残した被弾ボイス。
     /// ブロック残しの被弾で優先再生。フォルダ未存在なら再生なし。
     /// </summary>
     public static void PlayDamagePartialVoice()
@@ -403,9 +403,9 @@ public static class VoicePlayer
         _lastStarGainMs = Godot.Time.GetTicksMsec();
     }
 
-    // ── 発展1: 低HPボイス ──────────────────────────────────────────────────
+    // ── 低HPボイス ──────────────────────────────────────────────────
     /// <summary>
-    /// 低HP通知 (発展1)。一度再生すると ResetLowHpFlag() が呼ばれるまで再生しない。
+    /// 低HP通知。一度再生すると ResetLowHpFlag() が呼ばれるまで再生しない。
     /// </summary>
     public static void PlayLowHpVoice()
     {
@@ -424,9 +424,9 @@ public static class VoicePlayer
     /// <summary>戦闘開始時に呼び出して低HPフラグをリセット。</summary>
     public static void ResetLowHpFlag() => _lowHpTriggered = false;
 
-    // ── 発展5: キルボイス ──────────────────────────────────────────────────
+    // ── キルボイス ──────────────────────────────────────────────────
     /// <summary>
-    /// キル通知 (発展5)。
+    /// キル通知。
     /// フォルダ未存在なら再生なし。「よくやった」「見事じゃ」などのボイス用。
     /// </summary>
     public static void PlayKillVoice()
@@ -509,9 +509,9 @@ public static class VoicePlayer
         _lastSummonMs = Godot.Time.GetTicksMsec();
     }
 
-    // ── 発展4: ロビーボイス ──────────────────────────────────────────────────
+    // ── ロビーボイス ──────────────────────────────────────────────────
     /// <summary>
-    /// キャラ選択ボイスを強制再生 (発展4)。
+    /// キャラ選択ボイスを強制再生。
     /// ボイス発火確率・全体クールダウンをバイパスする。
     /// </summary>
     public static void PlayCharSelectVoice(VoicePackConfig pack)
@@ -520,9 +520,9 @@ public static class VoicePlayer
         TryPlayFromFolder(Path.Combine(pack.VoicesDir, "char_select"), bypassGlobalCooldown: true, bypassChance: true);
     }
 
-    // ── 発展2: Idle ボイス ─────────────────────────────────────────────────
+    // ── Idle ボイス ─────────────────────────────────────────────────
     /// <summary>
-    /// idle タイマー発火時の実際の再生処理 (発展2)。
+    /// idle タイマー発火時の実際の再生処理。
     /// プレイヤーターン外では再生しない。
     /// </summary>
     public static void PlayIdleVoice()
