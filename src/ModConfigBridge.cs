@@ -288,7 +288,7 @@ internal static class ModConfigBridge
             Set(cfg, "Description",  "Play character voice lines during combat.");
             Set(cfg, "Descriptions", D("Play character voice lines during combat.", "在战斗中播放角色语音。", "전투 중 캐릭터 음성을 재생합니다.", "戦闘中にキャラクターのボイスを再生します。"));
             Set(cfg, "Type",         EnumVal("Toggle"));
-            Set(cfg, "DefaultValue", (object)true);
+            Set(cfg, "DefaultValue", true);
             // ModConfig hands values over as object, so each handler converts them with Convert
             // rather than a direct cast.
             Set(cfg, "OnChanged",    new Action<object>(v => VoicePlayer.Enabled = Convert.ToBoolean(v)));
@@ -301,11 +301,11 @@ internal static class ModConfigBridge
             Set(cfg, "Description",  "Playback volume. 0 = original file level.");
             Set(cfg, "Descriptions", D("Playback volume. 0 = original file level.", "播放音量。0 = 原始文件音量。", "재생 볼륨. 0 = 원본 파일 음량.", "再生音量。0 = 元のファイル音量。"));
             Set(cfg, "Type",         EnumVal("Slider"));
-            Set(cfg, "DefaultValue", (object)6f);
+            Set(cfg, "DefaultValue", 6f);
             // Range is -24 to +24 dB in 0.5 dB steps, while "F0" shows the value with no decimals.
-            Set(cfg, "Min",          (object)-24f);
-            Set(cfg, "Max",          (object)24f);
-            Set(cfg, "Step",         (object)0.5f);
+            Set(cfg, "Min",          -24f);
+            Set(cfg, "Max",          24f);
+            Set(cfg, "Step",         0.5f);
             Set(cfg, "Format",       "F0");
             Set(cfg, "OnChanged",    new Action<object>(v => VoicePlayer.VolumeDb = Convert.ToSingle(v)));
         }));
@@ -317,12 +317,12 @@ internal static class ModConfigBridge
             Set(cfg, "Description",  "Probability of playing a voice line per event. Does not apply to combat start/end, defeats, or kills.");
             Set(cfg, "Descriptions", D("Probability of playing a voice line per event. Does not apply to combat start/end, defeats, or kills.", "每次事件触发语音的概率。不适用于战斗开始/结束、失败或击杀。", "이벤트당 음성 발동 확률. 전투 시작/종료, 패배, 처치에는 적용되지 않습니다.", "各イベントでボイスが発動する確率。戦闘開始/終了、敗北、撃破には適用されません。"));
             Set(cfg, "Type",         EnumVal("Slider"));
-            Set(cfg, "DefaultValue", (object)100f);
+            Set(cfg, "DefaultValue", 100f);
             // This is a percentage from 0 to 100. At 0 no chance-gated voice plays, and at 100
             // every eligible event plays one.
-            Set(cfg, "Min",          (object)0f);
-            Set(cfg, "Max",          (object)100f);
-            Set(cfg, "Step",         (object)5f);
+            Set(cfg, "Min",          0f);
+            Set(cfg, "Max",          100f);
+            Set(cfg, "Step",         5f);
             Set(cfg, "Format",       "F0");
             Set(cfg, "OnChanged",    new Action<object>(v => VoicePlayer.VoiceChance = Convert.ToSingle(v)));
         }));
@@ -345,7 +345,7 @@ internal static class ModConfigBridge
                 "전투 음성 마스터 스위치 (카드, 피해, 승리, 오브, 소환, 대기 등). 이 항목을 끄면 아래 개별 설정과 관계없이 모든 전투 음성이 무음이 됩니다.",
                 "戦闘ボイスのマスタースイッチ（カード・ダメージ・勝利・オーブ・召喚・アイドルなど）。OFFにすると下の個別設定がONでもすべての戦闘ボイスが無効になります。"));
             Set(cfg, "Type",         EnumVal("Toggle"));
-            Set(cfg, "DefaultValue", (object)true);
+            Set(cfg, "DefaultValue", true);
             Set(cfg, "OnChanged",    new Action<object>(v => VoicePlayer.EnableCombatVoice = Convert.ToBoolean(v)));
         }));
 
@@ -356,7 +356,7 @@ internal static class ModConfigBridge
             Set(cfg, "Description",  "Enable voice lines when entering rooms outside of combat (rest site, shop, event, etc.).");
             Set(cfg, "Descriptions", D("Enable voice lines when entering rooms outside of combat (rest site, shop, event, etc.).", "启用进入非战斗房间时的语音（休息处、商人、事件等）。", "비전투 룸 입장 시 음성을 활성화합니다 (휴식, 상점, 이벤트 등).", "戦闘外のルーム入室時のボイスを有効にします（休憩所・商人・イベントなど）。"));
             Set(cfg, "Type",         EnumVal("Toggle"));
-            Set(cfg, "DefaultValue", (object)true);
+            Set(cfg, "DefaultValue", true);
             Set(cfg, "OnChanged",    new Action<object>(v => VoicePlayer.EnableNonCombatVoice = Convert.ToBoolean(v)));
         }));
 
@@ -367,7 +367,7 @@ internal static class ModConfigBridge
             Set(cfg, "Description",  "Enable voice lines when picking a card reward or obtaining a relic.");
             Set(cfg, "Descriptions", D("Enable voice lines when picking a card reward or obtaining a relic.", "选择卡牌奖励或获得遗物时播放语音。", "카드 보상 선택 또는 유물 획득 시 음성을 활성화합니다.", "カード報酬選択または遺物取得時のボイスを有効にします。"));
             Set(cfg, "Type",         EnumVal("Toggle"));
-            Set(cfg, "DefaultValue", (object)true);
+            Set(cfg, "DefaultValue", true);
             Set(cfg, "OnChanged",    new Action<object>(v => VoicePlayer.EnableRewardVoice = Convert.ToBoolean(v)));
         }));
 
@@ -378,7 +378,7 @@ internal static class ModConfigBridge
             Set(cfg, "Description",  "Play voice lines when playing cards.");
             Set(cfg, "Descriptions", D("Play voice lines when playing cards.", "打出卡牌时播放语音。", "카드 사용 시 음성을 재생합니다.", "カードを使用した時にボイスを再生します。"));
             Set(cfg, "Type",         EnumVal("Toggle"));
-            Set(cfg, "DefaultValue", (object)true);
+            Set(cfg, "DefaultValue", true);
             Set(cfg, "OnChanged",    new Action<object>(v => VoicePlayer.EnableCardVoice = Convert.ToBoolean(v)));
         }));
 
@@ -389,7 +389,7 @@ internal static class ModConfigBridge
             Set(cfg, "Description",  "Play voice lines when taking damage or partial block.");
             Set(cfg, "Descriptions", D("Play voice lines when taking damage or partial block.", "受到伤害或部分格挡时播放语音。", "피해를 받거나 일부 방어 시 음성을 재생합니다.", "ダメージを受けた時やブロックが一部残った時にボイスを再生します。"));
             Set(cfg, "Type",         EnumVal("Toggle"));
-            Set(cfg, "DefaultValue", (object)true);
+            Set(cfg, "DefaultValue", true);
             Set(cfg, "OnChanged",    new Action<object>(v => VoicePlayer.EnableDamageVoice = Convert.ToBoolean(v)));
         }));
 
@@ -400,7 +400,7 @@ internal static class ModConfigBridge
             Set(cfg, "Description",  "Play voice lines when fully blocking an attack.");
             Set(cfg, "Descriptions", D("Play voice lines when fully blocking an attack.", "完全格挡攻击时播放语音。", "공격을 완전히 방어했을 때 음성을 재생합니다.", "攻撃を完全にブロックした時にボイスを再生します。"));
             Set(cfg, "Type",         EnumVal("Toggle"));
-            Set(cfg, "DefaultValue", (object)true);
+            Set(cfg, "DefaultValue", true);
             Set(cfg, "OnChanged",    new Action<object>(v => VoicePlayer.EnableBlockVoice = Convert.ToBoolean(v)));
         }));
 
@@ -411,7 +411,7 @@ internal static class ModConfigBridge
             Set(cfg, "Description",  "Play voice lines when gaining a buff.");
             Set(cfg, "Descriptions", D("Play voice lines when gaining a buff.", "获得增益时播放语音。", "버프를 획득했을 때 음성을 재생합니다.", "バフを取得した時にボイスを再生します。"));
             Set(cfg, "Type",         EnumVal("Toggle"));
-            Set(cfg, "DefaultValue", (object)true);
+            Set(cfg, "DefaultValue", true);
             Set(cfg, "OnChanged",    new Action<object>(v => VoicePlayer.EnableBuffVoice = Convert.ToBoolean(v)));
         }));
 
@@ -422,7 +422,7 @@ internal static class ModConfigBridge
             Set(cfg, "Description",  "Play voice lines when receiving or applying a debuff.");
             Set(cfg, "Descriptions", D("Play voice lines when receiving or applying a debuff.", "受到或施加减益时播放语音。", "디버프를 받거나 부여할 때 음성을 재생합니다.", "デバフを受けた時やかけた時にボイスを再生します。"));
             Set(cfg, "Type",         EnumVal("Toggle"));
-            Set(cfg, "DefaultValue", (object)true);
+            Set(cfg, "DefaultValue", true);
             Set(cfg, "OnChanged",    new Action<object>(v => VoicePlayer.EnableDebuffVoice = Convert.ToBoolean(v)));
         }));
 
@@ -433,7 +433,7 @@ internal static class ModConfigBridge
             Set(cfg, "Description",  "Play a special voice when HP drops below the threshold (once per combat).");
             Set(cfg, "Descriptions", D("Play a special voice when HP drops below the threshold (once per combat).", "当HP低于阈值时播放特殊语音（每场战斗一次）。", "HP가 임계값 아래로 떨어지면 특수 음성을 재생합니다 (전투당 1회).", "HPが閾値を下回った時に専用ボイスを再生します（戦闘中1回）。"));
             Set(cfg, "Type",         EnumVal("Toggle"));
-            Set(cfg, "DefaultValue", (object)true);
+            Set(cfg, "DefaultValue", true);
             Set(cfg, "OnChanged",    new Action<object>(v => VoicePlayer.EnableLowHpVoice = Convert.ToBoolean(v)));
         }));
 
@@ -444,11 +444,11 @@ internal static class ModConfigBridge
             Set(cfg, "Description",  "HP% at or below which the low-HP voice triggers.");
             Set(cfg, "Descriptions", D("HP% at or below which the low-HP voice triggers.", "触发低血量语音的HP百分比阈值。", "저체력 음성이 발동하는 HP 비율.", "低HPボイスが発動するHP割合。"));
             Set(cfg, "Type",         EnumVal("Slider"));
-            Set(cfg, "DefaultValue", (object)30f);
+            Set(cfg, "DefaultValue", 30f);
             // The threshold is limited to 5–50% in steps of 5.
-            Set(cfg, "Min",          (object)5f);
-            Set(cfg, "Max",          (object)50f);
-            Set(cfg, "Step",         (object)5f);
+            Set(cfg, "Min",          5f);
+            Set(cfg, "Max",          50f);
+            Set(cfg, "Step",         5f);
             Set(cfg, "Format",       "F0");
             Set(cfg, "OnChanged",    new Action<object>(v => VoicePlayer.LowHpThreshold = Convert.ToSingle(v)));
         }));
@@ -460,7 +460,7 @@ internal static class ModConfigBridge
             Set(cfg, "Description",  "Play voice lines when gaining stars.");
             Set(cfg, "Descriptions", D("Play voice lines when gaining stars.", "获得星星时播放语音。", "별을 획득했을 때 음성을 재생합니다.", "スターを獲得した時にボイスを再生します。"));
             Set(cfg, "Type",         EnumVal("Toggle"));
-            Set(cfg, "DefaultValue", (object)true);
+            Set(cfg, "DefaultValue", true);
             Set(cfg, "OnChanged",    new Action<object>(v => VoicePlayer.EnableStarGainVoice = Convert.ToBoolean(v)));
         }));
 
@@ -471,7 +471,7 @@ internal static class ModConfigBridge
             Set(cfg, "Description",  "Play voice lines when channeling an orb.");
             Set(cfg, "Descriptions", D("Play voice lines when channeling an orb.", "充能法球时播放语音。", "오브를 충전할 때 음성을 재생합니다.", "オーブをスロットに装填した時にボイスを再生します。"));
             Set(cfg, "Type",         EnumVal("Toggle"));
-            Set(cfg, "DefaultValue", (object)true);
+            Set(cfg, "DefaultValue", true);
             Set(cfg, "OnChanged",    new Action<object>(v => VoicePlayer.EnableOrbChannelVoice = Convert.ToBoolean(v)));
         }));
 
@@ -482,7 +482,7 @@ internal static class ModConfigBridge
             Set(cfg, "Description",  "Play voice lines when an orb is evoked.");
             Set(cfg, "Descriptions", D("Play voice lines when an orb is evoked.", "法球触发时播放语音。", "오브가 발동될 때 음성을 재생합니다.", "オーブが発動した時にボイスを再生します。"));
             Set(cfg, "Type",         EnumVal("Toggle"));
-            Set(cfg, "DefaultValue", (object)true);
+            Set(cfg, "DefaultValue", true);
             Set(cfg, "OnChanged",    new Action<object>(v => VoicePlayer.EnableOrbEvokeVoice = Convert.ToBoolean(v)));
         }));
 
@@ -493,7 +493,7 @@ internal static class ModConfigBridge
             Set(cfg, "Description",  "Play voice lines when summoning a minion.");
             Set(cfg, "Descriptions", D("Play voice lines when summoning a minion.", "召唤随从时播放语音。", "미니언을 소환할 때 음성을 재생합니다.", "ミニオンを召喚した時にボイスを再生します。"));
             Set(cfg, "Type",         EnumVal("Toggle"));
-            Set(cfg, "DefaultValue", (object)true);
+            Set(cfg, "DefaultValue", true);
             Set(cfg, "OnChanged",    new Action<object>(v => VoicePlayer.EnableSummonVoice = Convert.ToBoolean(v)));
         }));
 
@@ -504,7 +504,7 @@ internal static class ModConfigBridge
             Set(cfg, "Description",  "Play a voice line when no card has been played for a set time during the player's turn.");
             Set(cfg, "Descriptions", D("Play a voice line when no card has been played for a set time during the player's turn.", "在玩家回合中，指定时间内未打出牌时播放语音。", "플레이어 턴 중 지정 시간 동안 카드를 사용하지 않으면 음성을 재생합니다.", "プレイヤーのターン中、指定時間カードを使用しないとボイスを再生します。"));
             Set(cfg, "Type",         EnumVal("Toggle"));
-            Set(cfg, "DefaultValue", (object)true);
+            Set(cfg, "DefaultValue", true);
             Set(cfg, "OnChanged",    new Action<object>(v => VoicePlayer.EnableIdleVoice = Convert.ToBoolean(v)));
         }));
 
@@ -515,11 +515,11 @@ internal static class ModConfigBridge
             Set(cfg, "Description",  "Seconds of inactivity before the idle voice triggers.");
             Set(cfg, "Descriptions", D("Seconds of inactivity before the idle voice triggers.", "触发待机语音前的无操作秒数。", "아이들 음성이 발동되기까지 대기 시간(초).", "アイドルボイスが発動するまでの無操作秒数。"));
             Set(cfg, "Type",         EnumVal("Slider"));
-            Set(cfg, "DefaultValue", (object)30f);
+            Set(cfg, "DefaultValue", 30f);
             // Idle delay runs from 3 to 60 seconds in whole-second steps.
-            Set(cfg, "Min",          (object)3f);
-            Set(cfg, "Max",          (object)60f);
-            Set(cfg, "Step",         (object)1f);
+            Set(cfg, "Min",          3f);
+            Set(cfg, "Max",          60f);
+            Set(cfg, "Step",         1f);
             Set(cfg, "Format",       "F0");
             Set(cfg, "OnChanged",    new Action<object>(v => VoicePlayer.IdleTriggerSec = Convert.ToSingle(v)));
         }));
@@ -536,11 +536,11 @@ internal static class ModConfigBridge
             Set(cfg, "Description",  "Minimum seconds between voice lines of the same category.");
             Set(cfg, "Descriptions", D("Minimum seconds between voice lines of the same category.", "同一类别语音之间的最短间隔（秒）。", "같은 카테고리 음성 사이의 최소 대기 시간(초).", "同じカテゴリのボイス間の最短インターバル（秒）。"));
             Set(cfg, "Type",         EnumVal("Slider"));
-            Set(cfg, "DefaultValue", (object)2f);
+            Set(cfg, "DefaultValue", 2f);
             // 0 disables the per-category cooldown. The upper limit is 10 s.
-            Set(cfg, "Min",          (object)0f);
-            Set(cfg, "Max",          (object)10f);
-            Set(cfg, "Step",         (object)0.5f);
+            Set(cfg, "Min",          0f);
+            Set(cfg, "Max",          10f);
+            Set(cfg, "Step",         0.5f);
             Set(cfg, "Format",       "F1");
             Set(cfg, "OnChanged",    new Action<object>(v => VoicePlayer.CategoryCooldownSec = Convert.ToSingle(v)));
         }));
@@ -552,11 +552,11 @@ internal static class ModConfigBridge
             Set(cfg, "Description",  "Minimum seconds between any voice lines, across all categories.");
             Set(cfg, "Descriptions", D("Minimum seconds between any voice lines, across all categories.", "所有类别语音之间的最短全局间隔（秒）。", "모든 카테고리에 걸친 음성 사이의 최소 전체 대기 시간(초).", "全カテゴリを通じたボイス間の最短グローバルインターバル（秒）。"));
             Set(cfg, "Type",         EnumVal("Slider"));
-            Set(cfg, "DefaultValue", (object)1f);
+            Set(cfg, "DefaultValue", 1f);
             // 0 disables the cross-category cooldown. The upper limit is 5 s.
-            Set(cfg, "Min",          (object)0f);
-            Set(cfg, "Max",          (object)5f);
-            Set(cfg, "Step",         (object)0.5f);
+            Set(cfg, "Min",          0f);
+            Set(cfg, "Max",          5f);
+            Set(cfg, "Step",         0.5f);
             Set(cfg, "Format",       "F1");
             Set(cfg, "OnChanged",    new Action<object>(v => VoicePlayer.GlobalCooldownSec = Convert.ToSingle(v)));
         }));
@@ -573,7 +573,7 @@ internal static class ModConfigBridge
             Set(cfg, "Description",  "Display voice line text as a speech bubble.");
             Set(cfg, "Descriptions", D("Display voice line text as a speech bubble.", "以对话气泡的形式显示语音文本。", "음성 텍스트를 말풍선으로 표시합니다.", "ボイスのテキストを吹き出しで表示します。"));
             Set(cfg, "Type",         EnumVal("Toggle"));
-            Set(cfg, "DefaultValue", (object)true);
+            Set(cfg, "DefaultValue", true);
             Set(cfg, "OnChanged",    new Action<object>(v => VoicePlayer.SubtitleEnabled = Convert.ToBoolean(v)));
         }));
 
@@ -584,7 +584,7 @@ internal static class ModConfigBridge
             Set(cfg, "Description",  "Use the game's native speech bubble VFX instead of the custom overlay. The bubble appears above the character in combat.");
             Set(cfg, "Descriptions", D("Use the game's native speech bubble VFX instead of the custom overlay. The bubble appears above the character in combat.", "使用游戏原生对话气泡特效代替自定义覆盖层。气泡显示在战斗中角色上方。", "커스텀 오버레이 대신 게임 본래의 말풍선 VFX를 사용합니다. 기포는 전투 중 캐릭터 위에 표시됩니다.", "カスタムUIの代わりにゲーム本来の吹き出しVFXを使用します。吹き出しは戦闘中にキャラクターの頭上に表示されます。"));
             Set(cfg, "Type",         EnumVal("Toggle"));
-            Set(cfg, "DefaultValue", (object)false);
+            Set(cfg, "DefaultValue", false);
             // A change of bubble style requires the subtitle UI to be rebuilt, so it is
             // invalidated as well as stored.
             Set(cfg, "OnChanged",    new Action<object>(v => {
@@ -637,10 +637,10 @@ internal static class ModConfigBridge
             Set(cfg, "Description",  "Scale of the speech bubble (1.0 = default).");
             Set(cfg, "Descriptions", D("Scale of the speech bubble (1.0 = default).", "对话气泡的缩放比例（1.0 = 默认）。", "말풍선의 크기 배율 (1.0 = 기본값).", "吹き出しのサイズ倍率（1.0 = 標準）。"));
             Set(cfg, "Type",         EnumVal("Slider"));
-            Set(cfg, "DefaultValue", (object)1f);
-            Set(cfg, "Min",          (object)0.5f);
-            Set(cfg, "Max",          (object)2.0f);
-            Set(cfg, "Step",         (object)0.1f);
+            Set(cfg, "DefaultValue", 1f);
+            Set(cfg, "Min",          0.5f);
+            Set(cfg, "Max",          2.0f);
+            Set(cfg, "Step",         0.1f);
             Set(cfg, "Format",       "F1");
             Set(cfg, "OnChanged",    new Action<object>(v => {
                 // Scale runs from 0.5 to 2.0, where 1.0 is the default size.
@@ -656,10 +656,10 @@ internal static class ModConfigBridge
             Set(cfg, "Description",  "Background opacity of the speech bubble (0 = transparent, 1 = solid).");
             Set(cfg, "Descriptions", D("Background opacity of the speech bubble (0 = transparent, 1 = solid).", "对话气泡背景的不透明度（0 = 透明，1 = 不透明）。", "말풍선 배경의 불투명도 (0 = 투명, 1 = 불투명).", "吹き出し背景の不透明度（0 = 透明、1 = 不透明）。"));
             Set(cfg, "Type",         EnumVal("Slider"));
-            Set(cfg, "DefaultValue", (object)0.82f);
-            Set(cfg, "Min",          (object)0f);
-            Set(cfg, "Max",          (object)1f);
-            Set(cfg, "Step",         (object)0.05f);
+            Set(cfg, "DefaultValue", 0.82f);
+            Set(cfg, "Min",          0f);
+            Set(cfg, "Max",          1f);
+            Set(cfg, "Step",         0.05f);
             Set(cfg, "Format",       "F2");
             Set(cfg, "OnChanged",    new Action<object>(v => {
                 VoicePlayer.BubbleOpacity = Convert.ToSingle(v);
@@ -716,10 +716,10 @@ internal static class ModConfigBridge
             Set(cfg, "Description",  "How long the speech bubble stays on screen.");
             Set(cfg, "Descriptions", D("How long the speech bubble stays on screen.", "对话气泡在屏幕上显示的时长。", "말풍선이 화면에 표시되는 시간.", "吹き出しが画面に表示される時間。"));
             Set(cfg, "Type",         EnumVal("Slider"));
-            Set(cfg, "DefaultValue", (object)3f);
-            Set(cfg, "Min",          (object)1f);
-            Set(cfg, "Max",          (object)10f);
-            Set(cfg, "Step",         (object)0.5f);
+            Set(cfg, "DefaultValue", 3f);
+            Set(cfg, "Min",          1f);
+            Set(cfg, "Max",          10f);
+            Set(cfg, "Step",         0.5f);
             Set(cfg, "Format",       "F1");
             // The value is converted to double here, while Register reads the same key as float.
             Set(cfg, "OnChanged",    new Action<object>(v => VoicePlayer.SubtitleDurationSec = Convert.ToDouble(v)));
@@ -732,11 +732,11 @@ internal static class ModConfigBridge
             Set(cfg, "Description",  "Fade-out duration of the speech bubble (0 = instant).");
             Set(cfg, "Descriptions", D("Fade-out duration of the speech bubble (0 = instant).", "对话气泡淡出持续时间（0 = 瞬间消失）。", "말풍선 페이드 아웃 시간 (0 = 즉시).", "吹き出しのフェードアウト時間（0 = 即時）。"));
             Set(cfg, "Type",         EnumVal("Slider"));
-            Set(cfg, "DefaultValue", (object)0.5f);
+            Set(cfg, "DefaultValue", 0.5f);
             // 0 means the bubble disappears with no fade.
-            Set(cfg, "Min",          (object)0f);
-            Set(cfg, "Max",          (object)2f);
-            Set(cfg, "Step",         (object)0.1f);
+            Set(cfg, "Min",          0f);
+            Set(cfg, "Max",          2f);
+            Set(cfg, "Step",         0.1f);
             Set(cfg, "Format",       "F1");
             Set(cfg, "OnChanged",    new Action<object>(v => VoicePlayer.SubtitleFadeSec = Convert.ToSingle(v)));
         }));
@@ -748,7 +748,7 @@ internal static class ModConfigBridge
             Set(cfg, "Description",  "Reveal subtitle text character by character.");
             Set(cfg, "Descriptions", D("Reveal subtitle text character by character.", "逐字显示字幕文本。", "자막 텍스트를 한 글자씩 표시합니다.", "字幕を1文字ずつ表示します。"));
             Set(cfg, "Type",         EnumVal("Toggle"));
-            Set(cfg, "DefaultValue", (object)false);
+            Set(cfg, "DefaultValue", false);
             Set(cfg, "OnChanged",    new Action<object>(v => VoicePlayer.TypewriterEnabled = Convert.ToBoolean(v)));
         }));
 
@@ -759,12 +759,12 @@ internal static class ModConfigBridge
             Set(cfg, "Description",  "Characters revealed per second (higher = faster).");
             Set(cfg, "Descriptions", D("Characters revealed per second (higher = faster).", "每秒显示的字符数（越大越快）。", "초당 표시되는 글자 수 (높을수록 빠름).", "1秒間に表示する文字数（大きいほど速い）。"));
             Set(cfg, "Type",         EnumVal("Slider"));
-            Set(cfg, "DefaultValue", (object)20f);
+            Set(cfg, "DefaultValue", 20f);
             // Characters per second run from 5 to 60. At the default of 20, a 40-character line
             // takes 2 s to reveal.
-            Set(cfg, "Min",          (object)5f);
-            Set(cfg, "Max",          (object)60f);
-            Set(cfg, "Step",         (object)5f);
+            Set(cfg, "Min",          5f);
+            Set(cfg, "Max",          60f);
+            Set(cfg, "Step",         5f);
             Set(cfg, "Format",       "F0");
             Set(cfg, "OnChanged",    new Action<object>(v => VoicePlayer.TypewriterCps = Convert.ToSingle(v)));
         }));
@@ -776,7 +776,7 @@ internal static class ModConfigBridge
             Set(cfg, "Description",  "Show the character icon alongside subtitles.");
             Set(cfg, "Descriptions", D("Show the character icon alongside subtitles.", "在字幕旁显示角色图标。", "자막 옆에 캐릭터 아이콘을 표시합니다.", "字幕の横にキャラクターアイコンを表示します。"));
             Set(cfg, "Type",         EnumVal("Toggle"));
-            Set(cfg, "DefaultValue", (object)true);
+            Set(cfg, "DefaultValue", true);
             Set(cfg, "OnChanged",    new Action<object>(v => {
                 VoicePlayer.ShowIcon = Convert.ToBoolean(v);
                 VoicePlayer.InvalidateSubtitleUI();
@@ -793,7 +793,7 @@ internal static class ModConfigBridge
             Set(cfg, "Description",  "Use the game's built-in character portrait instead of the icon_path specified in voicepack.json. Per-category icons (icon.png inside each voice folder) still take priority over this.");
             Set(cfg, "Descriptions", D("Use the game's built-in character portrait instead of the icon_path specified in voicepack.json. Per-category icons (icon.png inside each voice folder) still take priority over this.", "使用游戏内置角色立绘，而非 voicepack.json 中的 icon_path。各类别图标（音声文件夹中的 icon.png）仍优先于此设置。", "voicepack.json의 icon_path 대신 게임 내장 캐릭터 이미지를 사용합니다. 각 카테고리 아이콘 (음성 폴더 내 icon.png)은 이 설정보다 우선합니다.", "voicepack.json の icon_path の代わりにゲーム付属のキャラクターアイコンを使用します。各カテゴリフォルダ内の icon.png はこの設定より優先されます。"));
             Set(cfg, "Type",         EnumVal("Toggle"));
-            Set(cfg, "DefaultValue", (object)false);
+            Set(cfg, "DefaultValue", false);
             Set(cfg, "OnChanged",    new Action<object>(v => {
                 VoicePlayer.UseVanillaIcon = Convert.ToBoolean(v);
                 VoicePlayer.InvalidateSubtitleUI();
@@ -808,7 +808,7 @@ internal static class ModConfigBridge
             Set(cfg, "Description",  "Keep the character icon visible at all times during combat.");
             Set(cfg, "Descriptions", D("Keep the character icon visible at all times during combat.", "战斗中始终显示角色图标。", "전투 중 항상 캐릭터 아이콘을 표시합니다.", "戦闘中は常にキャラクターアイコンを表示します。"));
             Set(cfg, "Type",         EnumVal("Toggle"));
-            Set(cfg, "DefaultValue", (object)false);
+            Set(cfg, "DefaultValue", false);
             Set(cfg, "OnChanged",    new Action<object>(v => {
                 VoicePlayer.IconAlwaysVisible = Convert.ToBoolean(v);
                 // Only icon visibility changes here, so the subtitle UI is not rebuilt.
@@ -828,7 +828,7 @@ internal static class ModConfigBridge
             Set(cfg, "Description",  "Write detailed voice playback info to godot.log. Disable in production to reduce log noise.");
             Set(cfg, "Descriptions", D("Write detailed voice playback info to godot.log. Disable in production to reduce log noise.", "将详细的语音播放信息写入 godot.log。正式发布时建议关闭以减少日志量。", "자세한 음성 재생 정보를 godot.log에 기록합니다. 배포 시에는 로그 노이즈 감소를 위해 비활성화하세요.", "詳細な音声再生ログを godot.log に出力します。配布時はオフにしてログのノイズを減らしてください。"));
             Set(cfg, "Type",         EnumVal("Toggle"));
-            Set(cfg, "DefaultValue", (object)false);
+            Set(cfg, "DefaultValue", false);
             Set(cfg, "OnChanged",    new Action<object>(v => VoicePlayer.DebugLogging = Convert.ToBoolean(v)));
         }));
 
