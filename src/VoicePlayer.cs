@@ -321,7 +321,7 @@ public static class VoicePlayer
         _lastDebuffApplyMs = Godot.Time.GetTicksMsec();
     }
 
-    public static void PlayCombatStartVoice(MegaCrit.Sts2.Core.Rooms.RoomType roomType = RoomType.Monster)
+    public static void PlayCombatStartVoice(RoomType roomType = RoomType.Monster)
     {
         if (!EnableCombatVoice || ActivePack == null) return;
         if (Godot.Time.GetTicksMsec() - _lastCombatStartMs < CooldownMs) return;
@@ -330,8 +330,8 @@ public static class VoicePlayer
         // ボス/エリート/通常でフォルダを切り替え、fallback として combat_start を使う。
         bool played = roomType switch
         {
-            MegaCrit.Sts2.Core.Rooms.RoomType.Boss => TryPlayFromFolder(Path.Combine(voicesDir, "boss_start"), bypassGlobalCooldown: true, bypassChance: true),
-            MegaCrit.Sts2.Core.Rooms.RoomType.Elite => TryPlayFromFolder(Path.Combine(voicesDir, "elite_start"), bypassGlobalCooldown: true, bypassChance: true),
+            RoomType.Boss => TryPlayFromFolder(Path.Combine(voicesDir, "boss_start"), bypassGlobalCooldown: true, bypassChance: true),
+            RoomType.Elite => TryPlayFromFolder(Path.Combine(voicesDir, "elite_start"), bypassGlobalCooldown: true, bypassChance: true),
             _ => TryPlayFromFolder(Path.Combine(voicesDir, "normal_start"), bypassGlobalCooldown: true, bypassChance: true),
         };
         // combat_start is the shared fallback when the room-specific folder is missing, empty or
@@ -343,7 +343,7 @@ public static class VoicePlayer
     }
 
     /// <summary>戦闘終了時。boss_victory / elite_victory / normal_victory からランダム再生し、なければ victory にフォールバックする。</summary>
-    public static void PlayVictoryVoice(MegaCrit.Sts2.Core.Rooms.RoomType roomType = RoomType.Monster)
+    public static void PlayVictoryVoice(RoomType roomType = RoomType.Monster)
     {
         if (!EnableCombatVoice || ActivePack == null) return;
         if (Godot.Time.GetTicksMsec() - _lastVictoryMs < CooldownMs) return;
@@ -352,8 +352,8 @@ public static class VoicePlayer
         // ボス/エリート/通常でフォルダを切り替え、fallback として victory を使う。
         bool played = roomType switch
         {
-            MegaCrit.Sts2.Core.Rooms.RoomType.Boss => TryPlayFromFolder(Path.Combine(voicesDir, "boss_victory"), bypassGlobalCooldown: true, bypassChance: true),
-            MegaCrit.Sts2.Core.Rooms.RoomType.Elite => TryPlayFromFolder(Path.Combine(voicesDir, "elite_victory"), bypassGlobalCooldown: true, bypassChance: true),
+            RoomType.Boss => TryPlayFromFolder(Path.Combine(voicesDir, "boss_victory"), bypassGlobalCooldown: true, bypassChance: true),
+            RoomType.Elite => TryPlayFromFolder(Path.Combine(voicesDir, "elite_victory"), bypassGlobalCooldown: true, bypassChance: true),
             _ => TryPlayFromFolder(Path.Combine(voicesDir, "normal_victory"), bypassGlobalCooldown: true, bypassChance: true),
         };
         if (!played)
@@ -943,7 +943,7 @@ public static class VoicePlayer
                 {
                     foreach (string file in Directory.GetFiles(subDir))
                     {
-                        if (System.IO.Path.GetExtension(file).ToLowerInvariant() is not ".ogg" and not ".mp3") continue;
+                        if (Path.GetExtension(file).ToLowerInvariant() is not ".ogg" and not ".mp3") continue;
                         string key = Path.GetFileNameWithoutExtension(file);
                         // Only trailing digits and then whitespace are stripped, so "victory
                         // 2.ogg" and "victory.ogg" share the key "victory". A separator such as
@@ -1062,24 +1062,23 @@ public static class VoicePlayer
 
             _isSubtitleShowing = true;
 
-            SceneTree? tw = Engine.GetMainLoop() as SceneTree;
+            SceneTree? tree = Engine.GetMainLoop() as SceneTree;
 
             // タイプライター効果: visible_ratio を 0→1 に Tween で変化させる
-            if (TypewriterEnabled && TypewriterCps > 0f && tw != null)
+            if (TypewriterEnabled && TypewriterCps > 0f && tree != null)
             {
                 _subtitleLabel.VisibleRatio = 0f;
                 // Duration is length divided by speed, for example 40 characters at 20 cps gives 2
                 // s. It never drops below 0.05 s.
-                double TypewriterSec = Math.Max(0.05, text.Length / TypewriterCps);
-                _typewriterTween = tw.CreateTween();
-                _typewriterTween.TweenProperty(_subtitleLabel, "visible_ratio", 1.0f, TypewriterSec);
+                double typewriterSec = Math.Max(0.05, text.Length / TypewriterCps);
+                _typewriterTween = tree.CreateTween();
+                _typewriterTween.TweenProperty(_subtitleLabel, "visible_ratio", 1.0f, typewriterSec);
                 _typewriterTween.TweenCallback(Callable.From(() => { _typewriterTween = null; }));
             }
 
             // Each subtitle takes a generation. A timer from an earlier line sees a mismatch and
             // leaves the newer bubble alone.
             int gen = ++_subtitleGen;
-            SceneTree? tree = Engine.GetMainLoop() as SceneTree;
             if (tree != null)
                 tree.CreateTimer(SubtitleDurationSec).Timeout += delegate
                 {
@@ -1288,7 +1287,7 @@ public static class VoicePlayer
         float coreSz = 14f * s;
         // The font size scales with the bubble but never goes below 8, for example scale 0.5 gives
         // 7, which is raised to 8.
-        int fontSz = Math.Max(8, (int)(14 * s));
+        int fontSz = Math.Max(8, (int)(BaseFontSz * s));
 
         // Layer 100 draws the subtitle above canvas layers with a lower number.
         _canvas = new CanvasLayer { Layer = 100 };
@@ -1398,9 +1397,9 @@ public static class VoicePlayer
             // width - 257 - 108. Any unknown value is treated as "左上".
             Vector2 pos = SubtitlePosition switch
             {
-                "左下" => new Vector2(MarginDeck, vp.Y - iconSz - 8f),
-                "右上" => new Vector2(vp.X - totalW - 8f, MarginTop),
-                "右下" => new Vector2(vp.X - totalW - MarginDeck, vp.Y - iconSz - 8f),
+                "左下" => new Vector2(MarginDeck, vp.Y - iconSz - MarginEdge),
+                "右上" => new Vector2(vp.X - totalW - MarginEdge, MarginTop),
+                "右下" => new Vector2(vp.X - totalW - MarginDeck, vp.Y - iconSz - MarginEdge),
                 _ => new Vector2(MarginEdge, MarginTop)
             };
 
@@ -1592,9 +1591,8 @@ public static class VoicePlayer
         string? hex = ActivePack?.SubtitleColor ?? RunPack?.SubtitleColor ?? SubtitleColor;
         // The raw hex string is the cache key, so two spellings of the same color count as a
         // change and are simply applied again.
-        string? key = hex;
-        if (_loadedSubtitleColor == key) return;
-        _loadedSubtitleColor = key;
+        if (_loadedSubtitleColor == hex) return;
+        _loadedSubtitleColor = hex;
         if (_subtitleLabel != null && GodotObject.IsInstanceValid(_subtitleLabel))
             _subtitleLabel.AddThemeColorOverride("default_color", ParseHexColor(hex, Colors.White));
     }
